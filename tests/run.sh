@@ -20,6 +20,11 @@ no_staging() {
     ! ls -d "$plugins"/.barkasse-* >/dev/null 2>&1
 }
 
+installed() {
+    cmp "$plugins/barkasse_voice_win32.dll" stubs/barkasse_voice_win32.dll &&
+        cmp "$plugins/barkasse_voice_win64.dll" stubs/barkasse_voice_win64.dll && no_staging
+}
+
 self_test() {
     fresh
     mono $exe --self-test && ! ls -d "$TMPDIR"/barkasse-voice-test-* >/dev/null 2>&1
@@ -27,14 +32,10 @@ self_test() {
 
 quiet_installs_and_replaces() {
     fresh
-    mono $exe --quiet || return 1
-    cmp "$plugins/barkasse_voice_win32.dll" stubs/barkasse_voice_win32.dll &&
-        cmp "$plugins/barkasse_voice_win64.dll" stubs/barkasse_voice_win64.dll && no_staging || return 1
+    mono $exe --quiet && installed || return 1
     echo older > "$plugins/barkasse_voice_win32.dll"
     echo older > "$plugins/barkasse_voice_win64.dll"
-    mono $exe --quiet &&
-        cmp "$plugins/barkasse_voice_win32.dll" stubs/barkasse_voice_win32.dll &&
-        cmp "$plugins/barkasse_voice_win64.dll" stubs/barkasse_voice_win64.dll && no_staging
+    mono $exe --quiet && installed
 }
 
 refuses_while_client_runs() {
