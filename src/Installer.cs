@@ -37,7 +37,7 @@ internal static class Installer {
         string staging = Path.Combine(plugins, ".barkasse-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(staging);
         int committed = 0;
-        bool success = true;
+        bool deleteStaging = true;
         try {
             // Every file is staged and hash-checked before any target is touched, so a failed copy
             // leaves the plugin folder unchanged.
@@ -55,7 +55,7 @@ internal static class Installer {
                 committed++;
             }
         } catch {
-            success = false;
+            deleteStaging = false;
             // Undoes committed files in reverse order. A backup means a file was replaced and is
             // restored; otherwise the file was new and is deleted.
             while (committed > 0) {
@@ -70,10 +70,10 @@ internal static class Installer {
             }
             // Set only after rollback completes, so the staging folder is deleted. If rollback
             // throws, staging is kept along with its .previous backups.
-            success = true;
+            deleteStaging = true;
             throw;
         } finally {
-            if (success) {
+            if (deleteStaging) {
                 Directory.Delete(staging, true);
             }
         }
